@@ -5,23 +5,19 @@ using System.Runtime.InteropServices;
 using System.Reflection;
 using Excel = Microsoft.Office.Interop.Excel;
 using Office = Microsoft.Office.Core;
-using stdole;
 using AddinExpress.AddIns.XLExtractRows.Forms;
 
 //ADX references
 using AddinExpress.MSO;
 using AddinExpress.AddIns.Common.XL;
-using AddinExpress.AddIns.Common.RecentItemsFiles;
 using AddinExpress.AddIns.Common.Windows;
 using AddinExpress.AddIns.Common;
-using AddinExpress.ProductActivation;
 using System.Drawing;
 using DevExpress.LookAndFeel;
 using System.Globalization;
 using System.Threading;
 using DevExpress.Skins;
 using DevExpress.UserSkins;
-using AddinExpress.AddIns.Common.Development.Library;
 
 namespace AddinExpress.AddIns.XLExtractRows
 {
@@ -273,7 +269,7 @@ namespace AddinExpress.AddIns.XLExtractRows
 
         private void ShowFormExtractRows()
         {
-            frmExtractRows.Execute(this);
+            Wizard.Execute(this);
         }
 
         private void EnableButtons(bool AEnabled)

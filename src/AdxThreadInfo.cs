@@ -104,7 +104,7 @@ namespace AddinExpress.AddIns.XLExtractRows
             if (this.appObject != null)
             {
                 this.appObject.Method3();
-                Marshal.ReleaseComObject(this.appObject);
+                AddinExpress.AddIns.Common.adxUtils.ReleaseComObject(this.appObject);
             }
         }
 

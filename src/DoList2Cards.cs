@@ -47,7 +47,7 @@ namespace AddinExpress.AddIns.XLExtractRows
  
     public DoList2Cards( ) 
     { 
-      AdxAddin = AddinExpress.AddIns.Common.AddinModule.CurrentInstance; 
+      AdxAddin = AddinModule.CurrentInstance; 
     }
     ~DoList2Cards( ) 
     { 
@@ -397,8 +397,9 @@ namespace AddinExpress.AddIns.XLExtractRows
     #endregion Supporting methods 
 
     #region Execute
-    public void Execute( ) 
+    public void Execute( out bool boCompleted ) 
     { 
+        boCompleted = false;
         UsedSourceColumns = SourceColumns.FindAll( IsColumnUsed ); 
  
         Excel.Workbook bookActive = AddinExpress.AddIns.Common.XL.adxExcelUtils.Application.ActiveWorkbook; 
@@ -534,6 +535,7 @@ namespace AddinExpress.AddIns.XLExtractRows
             } 
           } 
             SetColsAutoFit4ActiveSheet();
+            boCompleted = !_boStopExecuting;
         } 
         catch( System.Runtime.InteropServices.COMException e ) 
         { 

@@ -26,7 +26,7 @@ namespace AddinExpress.AddIns.XLExtractRows.Forms
   {
     public static bool Execute(AddinExpress.MSO.ADXAddinModule addinModule)
     {
-      DevExpress.Skins.SkinManager.Default.RegisterAssembly(typeof(DevExpress.UserSkins.IxnenexSP).Assembly);
+      DevExpress.Skins.SkinManager.Default.RegisterAssembly(typeof(DevExpress.UserSkins.AblebitsSP).Assembly);
       Wizard wizard = null;
       try
       {

@@ -17,6 +17,7 @@ namespace AddinExpress.AddIns.XLExtractRows.Forms
     using System.Drawing;
     using System.Reflection;
     using System.Windows.Forms;
+    using Excel = Microsoft.Office.Interop.Excel;
 
     internal partial class Wizard : DevExpress.XtraEditors.XtraForm
     {
@@ -716,7 +717,7 @@ namespace AddinExpress.AddIns.XLExtractRows.Forms
         private void SetDpiScaling()
         {
             Graphics graphics = base.CreateGraphics();
-            if (DevExpress.LookAndFeel.UserLookAndFeel.Default.SkinName == "Ixnenex_MetroXL")
+            if (DevExpress.LookAndFeel.UserLookAndFeel.Default.SkinName == "Ablebits_MetroXL")
             {
                 this.btnSelectAll.Location = new Point(this.btnSelectAll.Left + this.GetSizeFromDpiInt(graphics, 2), this.btnSelectAll.Top);
                 this.btnClearAll.Location = new Point(this.btnClearAll.Left + this.GetSizeFromDpiInt(graphics, 2), this.btnClearAll.Top);

@@ -169,7 +169,7 @@ namespace AddinExpress.AddIns.XLExtractRows.Forms
 		{
 			// The skin assembly must be registered before InitializeComponent so designer-set skin
 			// names resolve.
-			DevExpress.Skins.SkinManager.Default.RegisterAssembly(typeof(DevExpress.UserSkins.IxnenexSP).Assembly);
+			DevExpress.Skins.SkinManager.Default.RegisterAssembly(typeof(DevExpress.UserSkins.AblebitsSP).Assembly);
 			InitializeComponent();
 
 			InitializeImages();
@@ -276,7 +276,7 @@ namespace AddinExpress.AddIns.XLExtractRows.Forms
 			Bitmap bgImage = (Bitmap)global::AddIns.Templates.Properties.Resources.ResourceManager.GetObject(imageName, global::AddIns.Templates.Properties.Resources.Culture);
 			this.BackgroundImage = bgImage;
 
-			if (DevExpress.LookAndFeel.UserLookAndFeel.Default.SkinName == "Ixnenex_MetroXL")
+			if (DevExpress.LookAndFeel.UserLookAndFeel.Default.SkinName == "Ablebits_MetroXL")
 			{
 				ApplyMetroSkinStyle();
 			}
@@ -385,7 +385,7 @@ namespace AddinExpress.AddIns.XLExtractRows.Forms
 					  string.Format(
 						  "{0}{1}{2}/{3}"
 						  , Consts.ProductVersion.ToString()
-						  , Consts.RegSuffixes[boRegForSuppurt ? 1 : 0]
+						  , Consts.RegSuffixes[boRegForSuppurt]
 						  , ""
 						  ,
 						  //
