@@ -115,13 +115,18 @@ namespace AddinExpress.AddIns.Common.Windows
             return window != null ? window.ClassName : control == null ? "" : control.GetType().Name;
         }
 
-        public static IntPtr GetForegroundWindow() { return HandleOf(Form.ActiveForm); }
-        public static IntPtr GetActiveWindow() { return HandleOf(Form.ActiveForm); }
+        /// <summary>The active form; where no window manager reports one, the last form shown that is still visible.</summary>
+        private static Form Foreground()
+        {
+            return Form.ActiveForm ?? Application.OpenForms.Cast<Form>().LastOrDefault(f => f.Visible);
+        }
+
+        public static IntPtr GetForegroundWindow() { return HandleOf(Foreground()); }
+        public static IntPtr GetActiveWindow() { return HandleOf(Foreground()); }
 
         public static IntPtr GetFocus()
         {
-            Form form = Form.ActiveForm;
-            Control control = form;
+            Control control = Foreground();
             while (control is ContainerControl && ((ContainerControl)control).ActiveControl != null) control = ((ContainerControl)control).ActiveControl;
             return HandleOf(control);
         }
