@@ -240,11 +240,19 @@ namespace AddinExpress.MSO
             }
             catch (Exception ex)
             {
-                var e = new ADXErrorEventArgs(new Exception("An add-in handler has thrown an exception.", ex));
-                if (OnError != null) OnError(e);
-                if (!e.Handled) MessageBox.Show(ex.ToString(), AddinName, MessageBoxButtons.OK, MessageBoxIcon.Error);
+                Report(ex);
             }
         }
+
+        private void Report(Exception ex)
+        {
+            var e = new ADXErrorEventArgs(new Exception("An add-in handler has thrown an exception.", ex));
+            if (OnError != null) OnError(e);
+            if (!e.Handled) MessageBox.Show(ex.ToString(), AddinName, MessageBoxButtons.OK, MessageBoxIcon.Error);
+        }
+
+        /// <summary>Exceptions from the add-in's forms' event handlers are the add-in's too.</summary>
+        private void OnThreadException(object sender, System.Threading.ThreadExceptionEventArgs e) { Report(e.Exception); }
 
         private IEnumerable<T> Parts<T>()
         {
@@ -256,6 +264,7 @@ namespace AddinExpress.MSO
         public void Connect(Excel.Application application)
         {
             HostApplication = application;
+            System.Windows.Forms.Application.ThreadException += OnThreadException;
             foreach (ADXExcelAppEvents events in Parts<ADXExcelAppEvents>()) events.Hook(this, application, true);
             Form window = application.MainWindow;
             foreach (ADXCommandBar bar in Parts<ADXCommandBar>())
@@ -284,6 +293,7 @@ namespace AddinExpress.MSO
         {
             Guard(() => { if (AddinFinalize != null) AddinFinalize(this, EventArgs.Empty); });
             foreach (ADXExcelAppEvents events in Parts<ADXExcelAppEvents>()) events.Hook(this, (Excel.Application)HostApplication, false);
+            System.Windows.Forms.Application.ThreadException -= OnThreadException;
             UninstallControls();
         }
 

@@ -382,6 +382,13 @@ namespace DevExpress.XtraEditors
         public ComboBoxEdit() { Properties = new RepositoryItemComboBox(this); }
         public RepositoryItemComboBox Properties { get; private set; }
         public object EditValue { get { return Text; } set { Text = Convert.ToString(value); } }
+
+        /// <summary>An index out of the items' range selects nothing.</summary>
+        public new int SelectedIndex
+        {
+            get { return base.SelectedIndex; }
+            set { base.SelectedIndex = value >= -1 && value < Items.Count ? value : -1; }
+        }
         public string ToolTip { get; set; }
     }
 
@@ -444,45 +451,57 @@ namespace DevExpress.XtraTab
     public delegate void TabPageChangedEventHandler(object sender, TabPageChangedEventArgs e);
     public delegate void TabPageChangingEventHandler(object sender, TabPageChangingEventArgs e);
 
-    public class XtraTabPage : TabPage
+    public class XtraTabPage : Panel
     {
-        public XtraTabPage() { PageVisible = true; }
+        public XtraTabPage() { PageVisible = true; Dock = DockStyle.Fill; }
         public bool PageVisible { get; set; }
     }
 
     /// <summary>The pages in order; a page's TabIndex is its position.</summary>
     public class XtraTabPageCollection
     {
-        private readonly TabControl.TabPageCollection pages;
-        internal XtraTabPageCollection(TabControl.TabPageCollection pages) { this.pages = pages; }
-        public int Count { get { return pages.Count; } }
-        public XtraTabPage this[int index] { get { return (XtraTabPage)pages[index]; } }
-        public void AddRange(XtraTabPage[] newPages)
+        private readonly XtraTabControl owner;
+        internal readonly List<XtraTabPage> Pages = new List<XtraTabPage>();
+        internal XtraTabPageCollection(XtraTabControl owner) { this.owner = owner; }
+        public int Count { get { return Pages.Count; } }
+        public XtraTabPage this[int index] { get { return Pages[index]; } }
+        public void AddRange(XtraTabPage[] pages)
         {
-            foreach (XtraTabPage page in newPages)
+            foreach (XtraTabPage page in pages)
             {
-                pages.Add(page);
-                page.TabIndex = pages.Count - 1;
+                Pages.Add(page);
+                page.TabIndex = Pages.Count - 1;
+                owner.AddPage(page);
             }
         }
     }
 
-    /// <summary>A tab control whose page changes go through SelectedPageChanging, which can cancel them.</summary>
-    public class XtraTabControl : TabControl, ISupportInitialize
+    /// <summary>Pages stacked in one place, the selected one in front, with an optional header of
+    /// page titles; every page change goes through SelectedPageChanging, which can cancel it.</summary>
+    public class XtraTabControl : Panel, ISupportInitialize
     {
+        private readonly ToolStrip header = new ToolStrip { Dock = DockStyle.Top, GripStyle = ToolStripGripStyle.Hidden, Visible = false };
         private XtraTabPage selected;
-        private bool syncing;
 
-        public XtraTabControl() { TabPages = new XtraTabPageCollection(base.TabPages); LookAndFeel = new UserLookAndFeel(); }
-        public new XtraTabPageCollection TabPages { get; private set; }
+        public XtraTabControl() { TabPages = new XtraTabPageCollection(this); LookAndFeel = new UserLookAndFeel(); Controls.Add(header); }
+        public XtraTabPageCollection TabPages { get; private set; }
         public UserLookAndFeel LookAndFeel { get; private set; }
-        public DevExpress.XtraEditors.Controls.BorderStyles BorderStyle { get; set; }
+        public new DevExpress.XtraEditors.Controls.BorderStyles BorderStyle { get; set; }
         public DevExpress.XtraEditors.Controls.BorderStyles BorderStylePage { get; set; }
         public TabOrientation HeaderOrientation { get; set; }
         public DefaultBoolean MultiLine { get; set; }
-        public DefaultBoolean ShowTabHeader { get; set; }
+        public DefaultBoolean ShowTabHeader { get { return header.Visible ? DefaultBoolean.True : DefaultBoolean.False; } set { header.Visible = value != DefaultBoolean.False; } }
         public event TabPageChangingEventHandler SelectedPageChanging;
         public event TabPageChangedEventHandler SelectedPageChanged;
+
+        internal void AddPage(XtraTabPage page)
+        {
+            Controls.Add(page);
+            var button = new ToolStripButton(page.Text) { Name = page.Name };
+            button.Click += (s, e) => SelectedTabPage = page;
+            header.Items.Add(button);
+            ShowSelected();
+        }
 
         public XtraTabPage SelectedTabPage
         {
@@ -490,7 +509,7 @@ namespace DevExpress.XtraTab
             set
             {
                 if (value == selected) return;
-                bool inPlace = value != null && selected != null && base.TabPages.Contains(value);
+                bool inPlace = value != null && selected != null && TabPages.Pages.Contains(value);
                 if (inPlace)
                 {
                     var e = new TabPageChangingEventArgs(selected, value);
@@ -499,32 +518,21 @@ namespace DevExpress.XtraTab
                 }
                 XtraTabPage prev = selected;
                 selected = value;
-                Sync();
+                ShowSelected();
                 if (inPlace && SelectedPageChanged != null) SelectedPageChanged(this, new TabPageChangedEventArgs(prev, value));
             }
         }
 
-        private void Sync()
+        private void ShowSelected()
         {
-            if (selected == null || !base.TabPages.Contains(selected) || SelectedTab == selected) return;
-            syncing = true;
-            try { SelectedTab = selected; }
-            finally { syncing = false; }
+            if (selected == null || !TabPages.Pages.Contains(selected)) return;
+            selected.BringToFront();
+            header.SendToBack();
+            foreach (ToolStripButton button in header.Items) button.Checked = button.Name == selected.Name;
         }
 
-        protected override void OnSelecting(TabControlCancelEventArgs e)
-        {
-            base.OnSelecting(e);
-            if (syncing || e.TabPage == selected || selected == null) return;
-            // A header click goes through SelectedTabPage, so it can be cancelled there.
-            e.Cancel = true;
-            var page = e.TabPage as XtraTabPage;
-            if (IsHandleCreated) BeginInvoke((Action)(() => SelectedTabPage = page));
-        }
-
-        protected override void OnControlAdded(ControlEventArgs e) { base.OnControlAdded(e); Sync(); }
         public void BeginInit() { }
-        public void EndInit() { Sync(); }
+        public void EndInit() { ShowSelected(); }
     }
 }
 

@@ -225,10 +225,10 @@ namespace Microsoft.Office.Interop.Excel
             if (Application.ActiveWorkbook != this) Activate();
             object old = ActiveSheet;
             if (old == sheet) return;
-            if (old != null) Application.RaiseSheet(false, old);
             ActiveSheet = sheet;
             Window.selected = new List<Worksheet>();
             if (sheet is Worksheet) Window.selected.Add((Worksheet)sheet);
+            if (old != null) Application.RaiseSheet(false, old);
             Application.RaiseSheet(true, sheet);
         }
     }
@@ -308,7 +308,7 @@ namespace Microsoft.Office.Interop.Excel
         internal readonly HashSet<int> hiddenRows = new HashSet<int>();
         internal readonly Dictionary<int, double> columnWidths = new Dictionary<int, double>();
 
-        internal Worksheet(Workbook book, string name) { Parent = book; this.name = name; ListObjects = new List<ListObject>(); }
+        internal Worksheet(Workbook book, string name) { Parent = book; this.name = name; ListObjects = new List<ListObject>(); Selection = new Range(this, new Rect(1, 1, 1, 1)); }
         public object Parent { get; private set; }
         private Workbook Book { get { return (Workbook)Parent; } }
         public bool ProtectContents { get; set; }
@@ -346,7 +346,7 @@ namespace Microsoft.Office.Interop.Excel
         /// <summary>Selects the sheet; with Replace false it is grouped with the sheets already selected.</summary>
         public void Select(bool Replace = true)
         {
-            if (Replace) Activate();
+            if (Replace) { Activate(); Book.Window.selected = new List<Worksheet> { this }; }
             else if (!Book.Window.selected.Contains(this)) Book.Window.selected.Add(this);
         }
 
