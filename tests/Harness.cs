@@ -23,19 +23,6 @@ namespace XLExtractRows.Tests
         public readonly Excel.Worksheet Sheet;
         public readonly AddinModule Addin;
 
-        /// <summary>Where the system's handler for links and mail writes what it was asked to open.</summary>
-        public static readonly string Opened = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "xlextract-opened.txt");
-
-        static Host()
-        {
-            string dir = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "xlextract-handler");
-            System.IO.Directory.CreateDirectory(dir);
-            string handler = System.IO.Path.Combine(dir, "xdg-open");
-            System.IO.File.WriteAllText(handler, "#!/bin/sh\nprintf '%s\\n' \"$1\" >> '" + Opened + "'\n");
-            System.Diagnostics.Process.Start("chmod", "+x " + handler).WaitForExit();
-            Environment.SetEnvironmentVariable("PATH", dir + ":" + Environment.GetEnvironmentVariable("PATH"));
-        }
-
         public Host(int trialDays = 30, string version = "16.0", bool firstStart = false, bool keepOptions = false, bool userControl = true)
         {
             RexThreadClass.TrialDaysLeft = trialDays;
