@@ -78,7 +78,9 @@ namespace XLExtractRows.Tests
                     }),
                     On("XlWindow", f =>
                     {
-                        Assert.False(Application.OpenForms.Cast<Form>().Single(w => w.GetType().Name == "Wizard").Visible);
+                        Form wizard = Application.OpenForms.Cast<Form>().Single(w => w.GetType().Name == "Wizard");
+                        for (int i = 0; i < 100 && wizard.Visible; i++) Pump(1);
+                        Assert.False(wizard.Visible);
                         Assert.Equal("$A$1:$D$5", f.Controls.OfType<TextBox>().Single().Text);
                         f.Controls.OfType<TextBox>().Single().Text = "G11";
                         f.Controls.OfType<Button>().Single(b => b.Text == "OK").PerformClick();
