@@ -14,7 +14,7 @@ using System.Windows.Forms;
 namespace Microsoft.Office.Interop.Excel
 {
     public enum XlCellType { xlCellTypeVisible = 12 }
-    public enum XlMousePointer { xlDefault = -4143, xlNorthwestArrow = 1, xlWait = 2 }
+    public enum XlMousePointer { xlDefault = -4143, xlNorthwestArrow = 1 }
     public enum XlReferenceStyle { xlA1 = 1, xlR1C1 = -4150 }
     public enum XlWindowState { xlMaximized = -4137, xlMinimized = -4140, xlNormal = -4143 }
 
@@ -632,7 +632,6 @@ namespace Microsoft.Office.Core
             foreach (MsoAppLanguageID id in System.Enum.GetValues(typeof(MsoAppLanguageID))) ids[id] = lcid;
         }
         public int get_LanguageID(MsoAppLanguageID id) { return ids[id]; }
-        public void set_LanguageID(MsoAppLanguageID id, int lcid) { ids[id] = lcid; }
     }
 
     /// <summary>Office command bars; the stand-in's Excel has none of its own.</summary>

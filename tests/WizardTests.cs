@@ -105,6 +105,35 @@ namespace XLExtractRows.Tests
                         f.Close();
                     }));
                 Assert.True(host.Excel.MainWindow.Enabled);
+                host.Select("B2");
+                host.Excel.ReferenceStyle = Excel.XlReferenceStyle.xlR1C1;
+                Run(() => host.RibbonButton.PerformClick(), On("Wizard", f =>
+                {
+                    f.Press("btnNext");
+                    Assert.Equal("R1C1:R5C4", f.Find<ButtonEdit>("edFirstRange").Text);
+                    f.Press("btnNext");
+                    Assert.Equal("tsDisplayColumns", f.Page());
+                    f.Close();
+                }));
+            }
+        }
+
+        [Fact]
+        public void ATableIsTakenWholeAndItsHeaderRowIsFixed()
+        {
+            using (var host = new Host())
+            {
+                host.Sheet.ListObjects.Add(new Excel.ListObject(host.PutTable("B2"), true));
+                host.Select("D4");
+                Run(() => host.RibbonButton.PerformClick(), On("Wizard", f =>
+                {
+                    f.Press("btnNext");
+                    Assert.Equal("$B$2:$E$6", f.Find<ButtonEdit>("edFirstRange").Text);
+                    f.Press("btnNext");
+                    Assert.True(f.Find<CheckEdit>("checkHeaders").Checked);
+                    Assert.False(f.Find<CheckEdit>("checkHeaders").Enabled);
+                    f.Close();
+                }));
             }
         }
 
