@@ -43,6 +43,9 @@ namespace XLExtractRows.Tests
                     Assert.False(f.Find<Button>("btnBack").Enabled);
                     f.Press("btnNext");
                     Assert.Equal("tsSelectFirstRange", f.Page());
+                    f.Find<ButtonEdit>("edFirstRange").Text = "zz";
+                    f.Press("btnBack");
+                    Assert.Equal("tsWelcome", f.Page());
                     f.Close();
                 }));
             }
