@@ -815,9 +815,9 @@ namespace AddinExpress.AddIns.XLExtractRows
       adxRangeUtils.TExcelCellPos sizeTargetArray;
       if( boCanSkipEmptyCells ) 
       { 
-        for( int iSourceCol=1; iSourceCol<=_inSourceCols; iSourceCol++ ) 
+        foreach( SourceColumn col in UsedSourceColumns ) 
         { 
-          if( arraySource[ inSourceRowCounter, iSourceCol ] != null ) 
+          if( arraySource[ inSourceRowCounter, col.inIndex ] != null ) 
           { 
             inNotBlankCounter++; 
           } 

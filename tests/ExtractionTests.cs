@@ -78,6 +78,12 @@ namespace XLExtractRows.Tests
                 Assert.Equal(new[] { "Sales", "IT", "Sales2", "IT2" }, host.SheetNames(2));
                 Assert.Equal("Name\tCarol\nDept\tSales\nAge\t29", Host.Tsv(host.SheetOf(2, "Sales2")));
                 Assert.Equal("Name\tBob\nDept\tIT\nCity\tBerlin\nAge\t41", Host.Tsv(host.SheetOf(2, "IT")));
+                Pump();
+                host.Book.Activate();
+                Extract(host, columns: f => ClickCell(f.Find<DevExpress.XtraTreeList.TreeList>("tblDisplayColumns"), 2), mode: EachRow(false),
+                    result: f => f.Find<CheckEdit>("checkSkipEmpty").Checked = true);
+                Assert.Equal("Name\tAlice\nDept\tSales\nAge\t34\n\t\nName\tBob\nDept\tIT\nAge\t41\n\t\nName\tCarol\nDept\tSales\nAge\t29\n\t\nName\tDan\nDept\tIT\nAge\t52",
+                             Host.Tsv(host.SheetOf(3, 1)));
             }
         }
 

@@ -189,6 +189,13 @@ namespace XLExtractRows.Tests
             b.PerformClick();
         }
 
+        /// <summary>Clicks the check cell of a row in the wizard's column list.</summary>
+        public static void ClickCell(DevExpress.XtraTreeList.TreeList tree, int row)
+        {
+            typeof(DataGridView).GetMethod("OnCellMouseClick", BindingFlags.NonPublic | BindingFlags.Instance)
+                .Invoke(tree, new object[] { new DataGridViewCellMouseEventArgs(0, row, 5, 5, new MouseEventArgs(MouseButtons.Left, 1, 5, 5, 0)) });
+        }
+
         public static string Page(this Form form)
         {
             return form.Find<DevExpress.XtraTab.XtraTabControl>("pcMain").SelectedTabPage.Name;

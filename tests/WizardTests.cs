@@ -16,12 +16,6 @@ namespace XLExtractRows.Tests
     /// <summary>The wizard's pages before the extraction: welcome, range, columns, options kept, toolbar.</summary>
     public class WizardTests
     {
-        private static void ClickCell(TreeList tree, int row)
-        {
-            typeof(DataGridView).GetMethod("OnCellMouseClick", BindingFlags.NonPublic | BindingFlags.Instance)
-                .Invoke(tree, new object[] { new DataGridViewCellMouseEventArgs(0, row, 5, 5, new MouseEventArgs(MouseButtons.Left, 1, 5, 5, 0)) });
-        }
-
         private static bool[] Ticks(Form f)
         {
             return f.Find<TreeList>("tblDisplayColumns").Rows.Cast<DataGridViewRow>().Select(r => (bool)r.Cells[0].Value).ToArray();
