@@ -78,7 +78,15 @@ namespace AddinExpress.AddIns.XLExtractRows
         _rangeSource = value; 
         if( _rangeSource.Areas.Count == 1 ) 
         { 
-          arraySource = (object[,])_rangeSource.Value2; 
+          if( adxRangeUtils.CellsCount(_rangeSource) == 1 ) 
+          { 
+            arraySource = new object[2,2]; 
+            arraySource[1,1] = _rangeSource.Value2; 
+          } 
+          else 
+          { 
+            arraySource = (object[,])_rangeSource.Value2; 
+          } 
           _inSourceRows = arraySource.GetUpperBound(0); 
           _inSourceCols = arraySource.GetUpperBound(1); 
           arraylistRangePos.Clear( ); 
@@ -364,7 +372,7 @@ namespace AddinExpress.AddIns.XLExtractRows
           _znak.inIndex = inCounter; 
           _znak.stColumn = adxRangeUtils.ColumnNumberToName( i ); 
           _znak.stName = GetColumnName( inCounter ); 
-          _znak.stFirstRowValue = Object2String( arraySource[ _inHeaderRows+1 , inCounter ] ); 
+          _znak.stFirstRowValue = _inHeaderRows < _inSourceRows ? Object2String( arraySource[ _inHeaderRows+1 , inCounter ] ) : ""; 
           _znak.boUse = true; 
           SourceColumns.Add( _znak ); 
           inCounter++; 
@@ -377,7 +385,7 @@ namespace AddinExpress.AddIns.XLExtractRows
       foreach( SourceColumn _col in SourceColumns ) 
       { 
         _col.stName = GetColumnName( _col.inIndex ); 
-        _col.stFirstRowValue = Object2String( arraySource[ _inHeaderRows+1, _col.inIndex ] ); 
+        _col.stFirstRowValue = _inHeaderRows < _inSourceRows ? Object2String( arraySource[ _inHeaderRows+1, _col.inIndex ] ) : ""; 
       } 
     } 
 

@@ -115,6 +115,18 @@ namespace XLExtractRows.Tests
                 Extract(host, columns: f => Assert.True(f.Find<GroupControl>("ProcessFilteredOnlyPanel").Visible), mode: GroupBy(1, true));
                 Assert.Equal("Name\tDan\nDept\tIT\nCity\tRome\nAge\t52", Host.Tsv(host.SheetOf(2, "IT")));
                 Assert.Equal("Name\tAlice\tCarol\nDept\tSales\tSales\nCity\tParis\t\nAge\t34\t29", Host.Tsv(host.SheetOf(2, "Sales")));
+                Pump();
+                host.Book.Activate();
+                host.Excel.get_Range("F1:F3").Value2 = new object[,] { { "Town" }, { 1.0 }, { 2.0 } };
+                host.Excel.get_Range("A2").EntireRow.Hidden = true;
+                host.Select("F1");
+                Run(() => host.RibbonButton.PerformClick(), On("Wizard", f =>
+                {
+                    f.Press("btnNext");
+                    f.Press("btnNext");
+                    Assert.Equal("Town", (string)f.Find<DevExpress.XtraTreeList.TreeList>("tblDisplayColumns").Rows[0].Cells[1].Value);
+                    f.Close();
+                }));
             }
         }
 
