@@ -288,12 +288,18 @@ namespace AddinExpress.AddIns.XLExtractRows.Forms
             this.pbSearch.Properties.Maximum = this.l2c.inSourceRows / this.l2c.inSkipProgressBarChange;
             this.l2c.ProgressBarStepProc = new DelegateProgressBarStep(this.ProgressBarStepPerform);
             this.AdxAddin.ExcelApp.ScreenUpdating = false;
-            this.l2c.Execute(out flag);
-            // The selection is restored while screen updating is still off, so the sheet switching
-            // inside it is not drawn.
-            this.RestoreBackStartingSelection();
-            this.AdxAddin.ExcelApp.ScreenUpdating = true;
-            this.l2c.ProgressBarStepProc = null;
+            try
+            {
+                this.l2c.Execute(out flag);
+                // The selection is restored while screen updating is still off, so the sheet switching
+                // inside it is not drawn.
+                this.RestoreBackStartingSelection();
+            }
+            finally
+            {
+                this.AdxAddin.ExcelApp.ScreenUpdating = true;
+                this.l2c.ProgressBarStepProc = null;
+            }
             this.SaveFormOptions();
             // l2c is dropped only when Execute reports false in its out flag; anything that reads
             // l2c afterwards then gets null.
@@ -347,8 +353,9 @@ namespace AddinExpress.AddIns.XLExtractRows.Forms
                 // Example: a 10-row range with one header row is resized to 9 rows, then offset
                 // down by 1, so the selection covers rows 2 to 10 of the block. When every row is
                 // a header row, nothing is selected.
-                dataRange = dataRange.Resize[adxRangeUtils.RowsCount(dataRange) - this.l2c.inHeaderRows, adxRangeUtils.ColumnsCount(dataRange)];
-                dataRange = dataRange.Offset[this.l2c.inHeaderRows, 0];
+                Excel.Range resizedRange = dataRange.Resize[adxRangeUtils.RowsCount(dataRange) - this.l2c.inHeaderRows, adxRangeUtils.ColumnsCount(dataRange)];
+                dataRange = resizedRange.Offset[this.l2c.inHeaderRows, 0];
+                adxUtils.ReleaseComObject(resizedRange);
                 adxRangeUtils.RangeSelect(dataRange);
             }
             adxUtils.ReleaseComObject(dataRange);
