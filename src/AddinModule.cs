@@ -410,6 +410,7 @@ namespace AddinExpress.AddIns.XLExtractRows
 
                     adxHtmlHelp.ShowHelp(Consts.ProductHelpFilePath, "/first-start.html");
                 }
+                regKey.Close();
             }
         }
 
