@@ -82,10 +82,6 @@ namespace AddinExpress.AddIns.XLExtractRows.Forms
             AddinModule.CurrentInstance.SendMessage((int)AddinModule.CurrentInstance.uiUserMsg, IntPtr.Zero, IntPtr.Zero);
           return boResult;
         }
-        catch
-        {
-          return false;
-        }
         finally
         {
           // Clearing activeForm and restoring ScreenUpdating, Interactive and the cursor here
