@@ -375,7 +375,7 @@ namespace AddinExpress.AddIns.XLExtractRows.Forms
 
 			lblHomePage.Links[0].LinkData = "http://www.vendor.example/extract-data-excel/index.php";
 
-			lblSupportPage.Links[0].LinkData = Uri.EscapeUriString(
+			lblSupportPage.Links[0].LinkData =
 				string.Format(
 				 "http://www.vendor.example/support/index.php?addin={0}&version={1}"
 				, Uri.EscapeDataString(
@@ -392,7 +392,7 @@ namespace AddinExpress.AddIns.XLExtractRows.Forms
 						  // HostVersion
 						  //
 						  adxExcelUtils.Application.ProductVersion)
-					  )));
+					  ));
 
 			RefreshButtons();
 			Wizard_RefreshCaption(pcMain.SelectedTabPage);
