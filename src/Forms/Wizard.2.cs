@@ -494,6 +494,8 @@ namespace AddinExpress.AddIns.XLExtractRows.Forms
             }
             finally
             {
+              if (CellSelection != tmpRange)
+                adxUtils.ReleaseComObject(CellSelection);
               adxUtils.ReleaseComObject(tmpRange);
               tmpRange = null;
               adxExcelUtils.Application.Cursor = Excel.XlMousePointer.xlNorthwestArrow;
@@ -629,6 +631,7 @@ namespace AddinExpress.AddIns.XLExtractRows.Forms
             }
             finally
             {
+              adxUtils.ReleaseComObject(tmpRange);
               tmpRange = null;
               adxExcelUtils.Application.Cursor = Excel.XlMousePointer.xlNorthwestArrow;
             }
