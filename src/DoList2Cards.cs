@@ -76,17 +76,9 @@ namespace AddinExpress.AddIns.XLExtractRows
             _rangeSource = null; 
         }
         _rangeSource = value; 
-        if( _rangeSource.Areas.Count == 1 ) 
+        if( _rangeSource.Areas.Count == 1 && adxRangeUtils.CellsCount(_rangeSource) > 1 ) 
         { 
-          if( adxRangeUtils.CellsCount(_rangeSource) == 1 ) 
-          { 
-            arraySource = new object[2,2]; 
-            arraySource[1,1] = _rangeSource.Value2; 
-          } 
-          else 
-          { 
-            arraySource = (object[,])_rangeSource.Value2; 
-          } 
+          arraySource = (object[,])_rangeSource.Value2; 
           _inSourceRows = arraySource.GetUpperBound(0); 
           _inSourceCols = arraySource.GetUpperBound(1); 
           arraylistRangePos.Clear( ); 
